@@ -1,7 +1,6 @@
 using System.Data;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
-using REU.Core.Migrations;
 using REU.Core.Models;
 
 namespace REU.Core.Data;
