@@ -1,3 +1,4 @@
+using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using REU.Core.Models;
 
@@ -261,9 +262,10 @@ public static class DatabaseManager
       // year is not listed later by ListarAnosDisponiveis; the original exception is rethrown.
       await Transacao.RollbackAsync();
 
-      // Apagar base de dados corrompida
+      // Apagar base de dados corrompida (e as ligacoes em pool que ainda a seguram)
       if (File.Exists(PathNovo))
       {
+        SqliteConnection.ClearAllPools();
         File.Delete(PathNovo);
       }
 

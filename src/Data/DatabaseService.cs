@@ -306,6 +306,7 @@ public class DatabaseService
             // such table") escaping the outer try, typically from the probe query on
             // RegistosSubmissao. The file is deleted and rebuilt empty, so any data it held is
             // lost.
+            SqliteConnection.ClearAllPools();
             System.IO.File.Delete(DbName);
             var opcoesNovo = new DbContextOptionsBuilder<REUDbContext>();
             opcoesNovo.UseSqlite($"Data Source={DbName}");
