@@ -27,7 +27,7 @@ public class LinhaEntregaService
         var Campos = string.Join("\t",
             L.EntidadeId, L.Sequencial, L.Data, L.Hora,
             L.NumeroViticultor, L.Dicofre, L.Matricula, L.Cor,
-            L.Quantidade, L.QuantidadeAcumulada, L.Estado,
+            L.Quantidade, L.Estado,
             L.Observacoes ?? "", L.RegistoAlteracoes ?? "");
 
         using var Hmac = new HMACSHA256(_HmacKey);
