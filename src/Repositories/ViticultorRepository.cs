@@ -3,6 +3,7 @@ using REU.Core.Data;
 using REU.Core.Models;
 using System;
 using System.Collections.Generic;
+using System.Linq.Expressions;
 
 namespace REU.Core.Repositories
 {
@@ -37,8 +38,7 @@ namespace REU.Core.Repositories
 			var Db = databaseService.CriarContexto();
 			try
 			{
-				// Only the name is lower-cased for matching; NumeroViticultor is compared with the
-				// lowered term as stored, so upper-case letters in a number will not match.
+				// Name and number are both lower-cased for matching.
 				var T = Termo.ToLower();
 				var query = Db.Viticultores.AsQueryable();
 
@@ -49,7 +49,7 @@ namespace REU.Core.Repositories
 					query = query.Where(V => V.EntidadeId == EntidadeId.Value);
 
 				return await query
-					.Where(V => V.Nome.ToLower().Contains(T) || V.NumeroViticultor.Contains(T))
+					.Where(V => V.Nome.ToLower().Contains(T) || V.NumeroViticultor.ToLower().Contains(T))
 					.OrderBy(V => V.Nome)
 					.Take(50)
 					.ToListAsync();
@@ -116,12 +116,13 @@ namespace REU.Core.Repositories
 				int Importados = 0;
 				foreach (var V in Viticultores)
 				{
-					// Lookups hit the database, not pending adds, so two entries with the same key
-					// in one list are both added and the save may fail on the duplicate.
-					var Existente = await Db.Viticultores.FirstOrDefaultAsync(X =>
+					// Pending adds are looked up first, so a repeated entry in one list counts as known.
+					Expression<Func<Viticultor, bool>> Chave = X =>
 						X.CentroVinicoId == V.CentroVinicoId &&
 						X.EntidadeId == V.EntidadeId &&
-						X.NumeroViticultor == V.NumeroViticultor);
+						X.NumeroViticultor == V.NumeroViticultor;
+					var Existente = Db.Viticultores.Local.AsQueryable().FirstOrDefault(Chave)
+						?? await Db.Viticultores.FirstOrDefaultAsync(Chave);
 					if (Existente == null)
 					{
 						Db.Viticultores.Add(V);

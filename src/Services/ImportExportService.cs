@@ -21,7 +21,7 @@ public class ImportExportService
 
     // ---- VITICULTORES: IMPORTAÇÃO XML ----
 
-    public async Task<(int Importados, int Ignorados, List<string> Erros)> ImportarViticultoresXmlAsync(Stream XmlStream)
+    public async Task<(int Importados, int Ignorados, List<string> Erros)> ImportarViticultoresXmlAsync(Stream XmlStream, int CentroVinicoId, int EntidadeId)
     {
         var Erros = new List<string>();
         var Lista = new List<Viticultor>();
@@ -41,7 +41,9 @@ public class ImportExportService
                     Lista.Add(new Viticultor
                     {
                         NumeroViticultor = No["Numero"]?.InnerText?.Trim() ?? "",
-                        Nome = No["Nome"]?.InnerText?.Trim() ?? ""
+                        Nome = No["Nome"]?.InnerText?.Trim() ?? "",
+                        CentroVinicoId = CentroVinicoId,
+                        EntidadeId = EntidadeId
                     });
                 }
                 catch (Exception Ex)
