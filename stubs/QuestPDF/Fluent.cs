@@ -28,7 +28,7 @@ public class Document : IDocumentContainer
     public byte[] GeneratePdf()
     {
         using var Pdf = new PdfDocument();
-        var Medidor = XGraphics.CreateMeasureContext(new XSize(2000, 2000), XGraphicsUnit.Point, XPageDirection.Downwards);
+        using var Medidor = XGraphics.CreateMeasureContext(new XSize(2000, 2000), XGraphicsUnit.Point, XPageDirection.Downwards);
 
         // Primeiro divide-se tudo em paginas, para o rodape saber o total
         var Contagens = Paginas.Select(P => P.Paginar(new Contexto(Medidor, P.Estilo))).ToList();
@@ -65,7 +65,8 @@ public class PageDescriptor
     readonly Contentor Cabecalho = new(), Conteudo = new(), Rodape = new();
 
     public void Size(PageSize Tamanho) => this.Tamanho = Tamanho;
-    public void Margin(float Valor, Unit Unidade) => Margem = Unidade == Unit.Centimetre ? Valor * 72 / 2.54f : Valor;
+    // Unit so tem centimetros
+    public void Margin(float Valor, Unit Unidade) => Margem = Valor * 72 / 2.54f;
     public void DefaultTextStyle(Func<TextStyle, TextStyle> Estilo) => this.Estilo = Estilo(this.Estilo);
 
     public IContainer Header() => Cabecalho;
@@ -219,21 +220,10 @@ public class RowDescriptor : Elemento
         return Item;
     }
 
-    internal override float Altura(Contexto Ctx, float Largura)
-    {
-        var Larguras = Medidas.Larguras(Largura);
-        return Itens.Select((I, N) => I.Altura(Ctx, Larguras[N])).DefaultIfEmpty(0).Max();
-    }
+    internal override float Altura(Contexto Ctx, float Largura) => Medidas.AlturaLadoALado(Ctx, Itens, Medidas.Larguras(Largura));
 
-    internal override void Desenhar(Contexto Ctx, float X, float Y, float Largura, float Altura)
-    {
-        var Larguras = Medidas.Larguras(Largura);
-        for (int N = 0; N < Itens.Count; N++)
-        {
-            Itens[N].Desenhar(Ctx, X, Y, Larguras[N], Altura);
-            X += Larguras[N];
-        }
-    }
+    internal override void Desenhar(Contexto Ctx, float X, float Y, float Largura, float Altura) =>
+        Medidas.DesenharLadoALado(Ctx, Itens, Medidas.Larguras(Largura), X, Y, Altura);
 }
 
 public class TableColumnsDefinitionDescriptor
@@ -271,18 +261,15 @@ public class TableDescriptor : Elemento
 
     static List<List<Contentor>> EmLinhas(List<Contentor> Celulas, int Colunas) => Celulas.Chunk(Colunas).Select(L => L.ToList()).ToList();
 
-    float AlturaLinha(Contexto Ctx, List<Contentor> Linha, float[] Larguras) =>
-        Linha.Select((C, N) => C.Altura(Ctx, Larguras[N])).DefaultIfEmpty(0).Max();
-
     internal override int Paginar(Contexto Ctx, float Largura, float Altura)
     {
         var Larguras = Colunas.Medidas.Larguras(Largura);
-        var Disponivel = Altura - EmLinhas(Cabecalho.Celulas, Larguras.Length).Sum(L => AlturaLinha(Ctx, L, Larguras));
+        var Disponivel = Altura - EmLinhas(Cabecalho.Celulas, Larguras.Length).Sum(L => Medidas.AlturaLadoALado(Ctx, L, Larguras));
         Fatias = new() { new() };
         float Usada = 0;
         foreach (var Linha in EmLinhas(Corpo.Celulas, Larguras.Length))
         {
-            var A = AlturaLinha(Ctx, Linha, Larguras);
+            var A = Medidas.AlturaLadoALado(Ctx, Linha, Larguras);
             if (Usada + A > Disponivel && Fatias[^1].Count > 0)
             {
                 Fatias.Add(new());
@@ -297,7 +284,7 @@ public class TableDescriptor : Elemento
     internal override float Altura(Contexto Ctx, float Largura)
     {
         var Larguras = Colunas.Medidas.Larguras(Largura);
-        return EmLinhas(Cabecalho.Celulas.Concat(Corpo.Celulas).ToList(), Larguras.Length).Sum(L => AlturaLinha(Ctx, L, Larguras));
+        return EmLinhas(Cabecalho.Celulas.Concat(Corpo.Celulas).ToList(), Larguras.Length).Sum(L => Medidas.AlturaLadoALado(Ctx, L, Larguras));
     }
 
     internal override void Desenhar(Contexto Ctx, float X, float Y, float Largura, float Altura)
@@ -308,13 +295,8 @@ public class TableDescriptor : Elemento
             Linhas.AddRange(Fatias[Ctx.Fatia]);
         foreach (var Linha in Linhas)
         {
-            var A = AlturaLinha(Ctx, Linha, Larguras);
-            var Xc = X;
-            for (int N = 0; N < Linha.Count; N++)
-            {
-                Linha[N].Desenhar(Ctx, Xc, Y, Larguras[N], A);
-                Xc += Larguras[N];
-            }
+            var A = Medidas.AlturaLadoALado(Ctx, Linha, Larguras);
+            Medidas.DesenharLadoALado(Ctx, Linha, Larguras, X, Y, A);
             Y += A;
         }
     }

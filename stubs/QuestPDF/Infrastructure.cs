@@ -1,7 +1,6 @@
 // Stand-in for the QuestPDF package, which the registry does not serve: only the members that
 // REU.Core calls, written from that caller. The drawing is handed on to PdfSharpCore.
 using PdfSharpCore.Drawing;
-using PdfSharpCore.Pdf;
 
 namespace QuestPDF.Infrastructure;
 
@@ -119,6 +118,18 @@ internal class Medidas
         var Sobra = Math.Max(0, Total - Itens.Where(I => !I.Relativa).Sum(I => I.Valor));
         var Partes = Itens.Where(I => I.Relativa).Sum(I => I.Valor);
         return Itens.Select(I => I.Relativa ? Sobra * I.Valor / Partes : I.Valor).ToArray();
+    }
+
+    public static float AlturaLadoALado(Contexto Ctx, List<Contentor> Itens, float[] Larguras) =>
+        Itens.Select((I, N) => I.Altura(Ctx, Larguras[N])).DefaultIfEmpty(0).Max();
+
+    public static void DesenharLadoALado(Contexto Ctx, List<Contentor> Itens, float[] Larguras, float X, float Y, float Altura)
+    {
+        for (int N = 0; N < Itens.Count; N++)
+        {
+            Itens[N].Desenhar(Ctx, X, Y, Larguras[N], Altura);
+            X += Larguras[N];
+        }
     }
 }
 
