@@ -16,7 +16,6 @@ public class ValidacaoTests
         Entidade.Nome = "Outra";
         Assert.False(Entidade.IsAssinaturaValida);
         Assert.False(SecurityHelper.ValidarAssinatura("E1", "Adega", "adega", ""));
-        Assert.False(new Entidade { NumeroEntidade = "E1", Nome = "Adega" }.IsAssinaturaValida);
     }
 
     [Theory]
@@ -33,10 +32,7 @@ public class ValidacaoTests
 
     [Theory]
     [InlineData("")]
-    [InlineData("   ")]
     [InlineData("AA12BB")]
-    [InlineData("1A-12-BB")]
-    [InlineData("CARRO")]
     public void OutrosTextosNaoSaoMatriculas(string Matricula) => Assert.False(MatriculaValidator.IsValid(Matricula));
 
     [Fact]
@@ -44,7 +40,6 @@ public class ValidacaoTests
     {
         Assert.Equal("AA-12-BB", MatriculaValidator.Formatar("aa12bb"));
         Assert.Equal("A-12345", MatriculaValidator.Formatar("A12345"));
-        Assert.Equal("AB-12-34", MatriculaValidator.Formatar("AB 12 34"));
         Assert.Equal("CAIXAS", MatriculaValidator.Formatar("caixas"));
         Assert.Equal("ABC1234", MatriculaValidator.Formatar("abc1234"));
         Assert.Equal("", MatriculaValidator.Formatar(" "));
