@@ -184,12 +184,7 @@ public class ColumnDescriptor : Elemento
 {
     readonly List<Contentor> Itens = new();
 
-    public IContainer Item()
-    {
-        var Item = new Contentor();
-        Itens.Add(Item);
-        return Item;
-    }
+    public IContainer Item() => Contentor.NovoEm(Itens);
 
     internal override float Altura(Contexto Ctx, float Largura) => Itens.Sum(I => I.Altura(Ctx, Largura));
 
@@ -215,9 +210,7 @@ public class RowDescriptor : Elemento
     IContainer Adicionar(bool Relativa, float Tamanho)
     {
         Medidas.Itens.Add((Relativa, Tamanho));
-        var Item = new Contentor();
-        Itens.Add(Item);
-        return Item;
+        return Contentor.NovoEm(Itens);
     }
 
     internal override float Altura(Contexto Ctx, float Largura) => Medidas.AlturaLadoALado(Ctx, Itens, Medidas.Larguras(Largura));
@@ -238,12 +231,7 @@ public class TableCellDescriptor
 {
     internal readonly List<Contentor> Celulas = new();
 
-    public IContainer Cell()
-    {
-        var Celula = new Contentor();
-        Celulas.Add(Celula);
-        return Celula;
-    }
+    public IContainer Cell() => Contentor.NovoEm(Celulas);
 }
 
 /// <summary>

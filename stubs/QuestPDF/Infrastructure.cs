@@ -60,6 +60,13 @@ internal class Contentor : Elemento, IContainer
 {
     public Elemento? Filho;
 
+    public static Contentor NovoEm(List<Contentor> Lista)
+    {
+        var Novo = new Contentor();
+        Lista.Add(Novo);
+        return Novo;
+    }
+
     internal override float Altura(Contexto Ctx, float Largura) => Filho?.Altura(Ctx, Largura) ?? 0;
     internal override float LarguraNatural(Contexto Ctx, float Largura) => Filho?.LarguraNatural(Ctx, Largura) ?? 0;
     internal override void Desenhar(Contexto Ctx, float X, float Y, float Largura, float Altura) => Filho?.Desenhar(Ctx, X, Y, Largura, Altura);
