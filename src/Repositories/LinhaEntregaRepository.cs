@@ -97,7 +97,9 @@ namespace REU.Core.Repositories
         public async Task<LinhaEntrega> AtualizarAsync(LinhaEntrega Linha)
         {
             await using var Db = DbService.CriarContexto();
-            Db.LinhasEntrega.Update(Linha);
+            // Only the line is attached: Update would take the keys back from the loaded Viticultor
+            // and ConcelhoFreguesia, undoing a change of grower or Dicofre.
+            Db.Entry(Linha).State = EntityState.Modified;
             await Db.SaveChangesAsync();
             await MarcarDirtyAsync(Db, Linha.EntidadeId);
             return Linha;

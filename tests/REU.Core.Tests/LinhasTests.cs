@@ -16,6 +16,13 @@ public class LinhasTests : BaseDados
         await LimiteRepo.GuardarAsync(new LimiteProducao { EntidadeId = Entidade.Id, NumeroViticultor = "V1", Limite = 100 });
         var Outra = await new EntidadeRepository(DbService).AdicionarAsync(new Entidade { CentroVinicoId = Centro.Id, NumeroEntidade = "E2" });
         await new ViticultorRepository(DbService).AdicionarAsync(new Viticultor { EntidadeId = Outra.Id, CentroVinicoId = Centro.Id, NumeroViticultor = "V1", Nome = "Ana" });
+        await new ViticultorRepository(DbService).AdicionarAsync(new Viticultor { EntidadeId = Entidade.Id, CentroVinicoId = Centro.Id, NumeroViticultor = "V2", Nome = "Rui" });
+        await LimiteRepo.GuardarAsync(new LimiteProducao { EntidadeId = Entidade.Id, NumeroViticultor = "V2", Limite = 100 });
+        await using (var Db = DbService.CriarContexto())
+        {
+            Db.Set<ConcelhoFreguesia>().Add(new ConcelhoFreguesia { Dicofre = "020202", Concelho = "Aveiro", Freguesia = "Esgueira" });
+            await Db.SaveChangesAsync();
+        }
 
         await Servico.AdicionarAsync(NovaLinha(Entidade.Id, 10));
         var Segunda = await Servico.AdicionarAsync(NovaLinha(Entidade.Id, 5, 20250916));
@@ -25,14 +32,19 @@ public class LinhasTests : BaseDados
         var Original = (await Repo.ObterPorIdAsync(Segunda.Id))!;
         var Editada = (await Repo.ObterPorIdAsync(Segunda.Id))!;
         Editada.Quantidade = 6;
+        Editada.NumeroViticultor = "V2";
+        Editada.Dicofre = "020202";
         await Servico.EditarAsync(Editada, Original);
         Editada = (await Repo.ObterPorIdAsync(Segunda.Id))!;
-        Assert.Equal("C", Editada.Estado);
+        Assert.Equal(("C", "V2", "020202"), (Editada.Estado, Editada.NumeroViticultor, Editada.Dicofre));
         Assert.Contains("\"Quantidade\":5", Editada.RegistoAlteracoes);
+        Assert.Equal(new[] { 2 }, (await Repo.ObterPorViticultorAsync(Entidade.Id, "V2")).Select(L => L.Sequencial));
+        Assert.Empty(await Servico.ObterLinhasComChecksumInvalidoAsync(Entidade.Id));
         Editada.Quantidade = 4;
         await Servico.EditarAsync(Editada, (await Repo.ObterPorIdAsync(Segunda.Id))!);
         Assert.Equal(2, JsonArrayLength((await Repo.ObterPorIdAsync(Segunda.Id))!.RegistoAlteracoes!));
-        Assert.Equal(21, (await LimiteRepo.ObterAsync(Entidade.Id, "V1"))!.QuantidadeAno);
+        Assert.Equal(17, (await LimiteRepo.ObterAsync(Entidade.Id, "V1"))!.QuantidadeAno);
+        Assert.Equal(4, (await LimiteRepo.ObterAsync(Entidade.Id, "V2"))!.QuantidadeAno);
 
         await Servico.EliminarAsync((await Repo.ObterPorIdAsync(Segunda.Id))!);
 
