@@ -122,11 +122,15 @@ public static class DatabaseManager
     var PathNovo = GetDatabasePath(AnoNovo);
     var PathOrigem = GetDatabasePath(AnoOrigem);
 
-    // The source year must already exist; the new file is created by EnsureCreatedAsync, which
-    // leaves an existing database as it is.
+    // The source year must already exist and the new one must not: copying into an existing file
+    // would append duplicate rows, and a failed copy would delete that year's data.
     if (!File.Exists(PathOrigem))
     {
       throw new InvalidOperationException($"Base de dados de origem nao encontrada: {PathOrigem}");
+    }
+    if (File.Exists(PathNovo))
+    {
+      throw new InvalidOperationException($"Base de dados de destino ja existe: {PathNovo}");
     }
 
     // Criar diretorio se nao existir

@@ -80,6 +80,11 @@ public class AnosTests : BaseDados
         DbService.DefinirAnoAtivo(2026, OptionsBase);
         await using var Db = DbService.CriarContexto();
         Assert.Empty(await Db.Entidades.ToListAsync());
+
+        // Um ano que ja existe nao recebe a copia nem e apagado
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            DatabaseManager.CriarNovoAnoComCopiaAsync(2026, 2025, OptionsBase, false, true, false, false, false));
+        Assert.True(DatabaseManager.ExisteAno(2026));
     }
 
     [Fact]
