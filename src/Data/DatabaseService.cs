@@ -102,17 +102,17 @@ public class DatabaseService
         try
         {
             await using var ctx = CriarContexto();
-            // Probes a table so that an unreadable or incomplete file fails here and reaches the
-            // rebuild handler.
+            // Probes a table so that a file without the tables fails here and reaches the rebuild
+            // handler.
             await ctx.RegistosSubmissao.AnyAsync();
 
             // Verificar se a tabela Viticultores existe
             bool tabelaViticultoresExiste = false;
             try
             {
-                // The connection belongs to the context, and disposing it here also closes the
-                // context's connection for the later steps.
-                await using var conexao = ctx.Database.GetDbConnection();
+                // The connection belongs to the context and stays open for the later steps, so the
+                // pragmas set before the migration hold for all its statements.
+                var conexao = ctx.Database.GetDbConnection();
                 if (conexao.State != ConnectionState.Open)
                     await conexao.OpenAsync();
                 using var cmd = conexao.CreateCommand();
@@ -146,11 +146,14 @@ public class DatabaseService
                 // Stays 0 when Entidades is empty, so unreferenced growers are copied with
                 // EntidadeId 0.
                 int entidadeIdPadrao = 0;
-                var entidade = await ctx.Entidades.FirstOrDefaultAsync();
+                // Only the Id is read, so a file that also lacks later columns (Username) migrates.
+                var entidade = await ctx.Entidades.Select(E => new { E.Id }).FirstOrDefaultAsync();
                 if (entidade != null)
                     entidadeIdPadrao = entidade.Id;
 
-                await ctx.Database.ExecuteSqlRawAsync("PRAGMA foreign_keys=OFF;");
+                // legacy_alter_table keeps the rename from pointing the other tables' foreign keys
+                // at Viticultores_old, which is dropped below.
+                await ctx.Database.ExecuteSqlRawAsync("PRAGMA foreign_keys=OFF; PRAGMA legacy_alter_table=ON;");
                 using var transacao = await ctx.Database.BeginTransactionAsync();
                 try
                 {
@@ -199,7 +202,7 @@ public class DatabaseService
                 finally
                 {
                     // Re-enabled after commit or rollback, including when the migration throws.
-                    await ctx.Database.ExecuteSqlRawAsync("PRAGMA foreign_keys=ON;");
+                    await ctx.Database.ExecuteSqlRawAsync("PRAGMA foreign_keys=ON; PRAGMA legacy_alter_table=OFF;");
                 }
             }
 
@@ -300,12 +303,17 @@ public class DatabaseService
         }
         catch (SqliteException ex) when (ex.SqliteErrorCode == 1)
         {
-            // "no such table" — a tabela falta total. Apagar e recriar o banco.
+            // "no such table" — as tabelas faltam todas. Apagar e recriar o banco.
             string DbName = _DbPathAtivo;
-            // Reached only when SQLite reports error code 1 (generic SQL error, which includes "no
-            // such table") escaping the outer try, typically from the probe query on
-            // RegistosSubmissao. The file is deleted and rebuilt empty, so any data it held is
-            // lost.
+            // Reached when SQLite reports error code 1 (generic SQL error, which includes "no such
+            // table") escaping the outer try. Only a file that holds none of the model's tables is
+            // deleted and rebuilt empty; any other keeps its data and the error is rethrown.
+            await using (var ctxTabelas = CriarContexto())
+            {
+                var Tabelas = await ctxTabelas.Database.SqlQueryRaw<string>("SELECT name AS Value FROM sqlite_master WHERE type='table'").ToListAsync();
+                if (ctxTabelas.Model.GetEntityTypes().Any(E => Tabelas.Contains(E.GetTableName()!)))
+                    throw;
+            }
             SqliteConnection.ClearAllPools();
             System.IO.File.Delete(DbName);
             var opcoesNovo = new DbContextOptionsBuilder<REUDbContext>();

@@ -127,6 +127,13 @@ public class AnosTests : BaseDados
         await Db.SaveChangesAsync();
         Assert.Single(await Db.CentrosVinicos.ToListAsync());
         Assert.Empty(await Db.RegistosSubmissao.ToListAsync());
+
+        // Um ficheiro com as tabelas e dados a que falta uma tabela nao e apagado
+        await PrepararAnoAsync(2025);
+        ExecutarSql(DatabaseManager.GetDatabasePath(2025), "DROP TABLE ErrosSubmissao; DROP TABLE RegistosSubmissao;");
+        await Assert.ThrowsAsync<SqliteException>(DbService.GarantirSchemaAsync);
+        await using var Dados = DbService.CriarContexto();
+        Assert.Single(await Dados.Entidades.ToListAsync());
     }
 
     [Fact]
@@ -136,6 +143,7 @@ public class AnosTests : BaseDados
         var Caminho = DatabaseManager.GetDatabasePath(2025);
         ExecutarSql(Caminho, $@"
             INSERT INTO Entidades (Id, CentroVinicoId, NumeroEntidade, Nome, Ativa, TemAlteracoesPorSubmeter) VALUES (7, {Centro.Id}, 'E7', 'Outra', 0, 0);
+            ALTER TABLE Entidades DROP COLUMN Username;
             DROP TABLE Viticultores;
             CREATE TABLE Viticultores (NumeroViticultor TEXT NOT NULL PRIMARY KEY, CentroVinicoId INTEGER NOT NULL, Nome TEXT NOT NULL);
             INSERT INTO Viticultores VALUES ('12', {Centro.Id}, 'Ana'), ('13', {Centro.Id}, 'Rui');
@@ -151,6 +159,8 @@ public class AnosTests : BaseDados
             Assert.Equal(new[] { ("12", Entidade.Id, "Ana"), ("12", 7, "Ana"), ("13", Entidade.Id, "Rui") },
                 Viticultores.Select(V => (V.NumeroViticultor, V.EntidadeId, V.Nome)));
         }
+        // As chaves estrangeiras das entregas continuam a apontar para Viticultores
+        await CriarLinhaService().AdicionarAsync(NovaLinha(Entidade.Id, 5, Viticultor: "12"));
 
         // Colunas de versoes posteriores em falta
         ExecutarSql(Caminho, "ALTER TABLE Entidades DROP COLUMN Username; ALTER TABLE CentrosVinicos DROP COLUMN Latitude;");
