@@ -87,8 +87,8 @@ public class ImportExportService
                 Writer.WriteElementString("Dicofre", Linha.Dicofre);
                 Writer.WriteElementString("Matricula", Linha.Matricula);
                 Writer.WriteElementString("Cor", Linha.Cor.ToString());
-                Writer.WriteElementString("Quantidade", Linha.Quantidade.ToString("F2"));
-                Writer.WriteElementString("QAcumulada", Linha.QuantidadeAcumulada.ToString("F2"));
+                Writer.WriteElementString("Quantidade", Linha.Quantidade.ToString("F2", CultureInfo.InvariantCulture));
+                Writer.WriteElementString("QAcumulada", Linha.QuantidadeAcumulada.ToString("F2", CultureInfo.InvariantCulture));
                 Writer.WriteEndElement();
             }
 
