@@ -301,11 +301,10 @@ public class DatabaseService
             {
             }
         }
-        catch (SqliteException ex) when (ex.SqliteErrorCode == 1)
+        catch (SqliteException ex) when (ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_ERROR)
         {
             // "no such table" — as tabelas faltam todas. Apagar e recriar o banco.
-            string DbName = _DbPathAtivo;
-            // Reached when SQLite reports error code 1 (generic SQL error, which includes "no such
+            // Reached when SQLite reports SQLITE_ERROR (generic SQL error, which includes "no such
             // table") escaping the outer try. Only a file that holds none of the model's tables is
             // deleted and rebuilt empty; any other keeps its data and the error is rethrown.
             await using (var ctxTabelas = CriarContexto())
@@ -315,9 +314,9 @@ public class DatabaseService
                     throw;
             }
             SqliteConnection.ClearAllPools();
-            System.IO.File.Delete(DbName);
+            File.Delete(_DbPathAtivo);
             var opcoesNovo = new DbContextOptionsBuilder<REUDbContext>();
-            opcoesNovo.UseSqlite($"Data Source={DbName}");
+            opcoesNovo.UseSqlite($"Data Source={_DbPathAtivo}");
             // The options are replaced by plain SQLite options for the same path, so later
             // CriarContexto calls no longer use whatever OptionsBase had configured in
             // DefinirAnoAtivo.
