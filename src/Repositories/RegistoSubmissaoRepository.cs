@@ -70,8 +70,7 @@ public class RegistoSubmissaoRepository : IRegistoSubmissaoRepository
 		{
 			var query = Db.RegistosSubmissao
 				.Include(r => r.Erros)
-				.Where(r => r.Estado == estado)
-				.AsQueryable();
+				.Where(r => r.Estado == estado);
 
 			if (centroVinicoId.HasValue)
 				query = query.Where(r => r.CentroVinicoId == centroVinicoId.Value);

@@ -161,7 +161,7 @@ public class ImportExportService
 
                 Page.Header().Column(Col =>
                 {
-                    Col.Item().Text($"REU — Registo de Entrada de Uvas").FontSize(14).Bold().FontColor("#B15C6A");
+                    Col.Item().Text("REU — Registo de Entrada de Uvas").FontSize(14).Bold().FontColor("#B15C6A");
                     Col.Item().Text($"{NomeEntidade}  |  Vindima {Ano}").FontSize(10).FontColor("#757575");
                 });
 
